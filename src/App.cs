@@ -174,6 +174,8 @@ namespace DraroBex {
             // the startup check mark are current.
             tray.MouseDown += (s, e) => { if (e.Button == MouseButtons.Right) tray.ContextMenuStrip = Menu(); };
             tray.ContextMenuStrip = Menu();
+            // Mono ticks no timer until the main form has loaded, and this form is never shown.
+            OnCreateControl();
             ArmAlarm();
             // A background thread blocks on the named event that a second launch sets, and hands
             // ShowAll to the UI thread.

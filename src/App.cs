@@ -78,7 +78,7 @@ namespace DraroBex {
                     foreach (var old in Logic.OldBackups(Directory.GetFiles(DataDir).Select(Path.GetFileName), 7))
                         File.Delete(Path.Combine(DataDir, old));
                 }
-            } catch { }
+            } catch (Exception ex) { tray.ShowBalloonTip(10000, "ネコ付箋", "付箋を保存できませんでした：" + ex.Message, ToolTipIcon.Error); }   /* 書けない時は黙らずに伝える */
         }
         public void ArmAlarm() {
             alarmT.Stop();

@@ -75,6 +75,8 @@ public class AppTests : IDisposable {
         Pump(900); Assert.Equal("買い物\nＡＢＣ商事\nパン", Saved().notes[0].text);
         var backups = Directory.GetFiles(dir, "notes_backup_*.json").Select(Path.GetFileName).ToList();
         Assert.Equal(7, backups.Count); Assert.Contains(Logic.BackupName(DateTime.Now), backups); Assert.DoesNotContain(Logic.BackupName(DateTime.Now.AddDays(-7)), backups);
+        Directory.CreateDirectory(App.DataFile + ".tmp"); app.Forms[0].Controls.OfType<TextBox>().Single().AppendText("!");   /* 書けない時は伝える */
+        Pump(1000); Assert.Contains(Application.OpenForms.Cast<Form>(), f => f.Text.StartsWith("付箋を保存できませんでした"));
     }
 
     [Fact] public void New_note_snaps_to_the_grid_three_cells_wide_in_the_last_colour() {

@@ -100,12 +100,14 @@ namespace DraroBex {
             if (tomorrow) return null;
             m = Regex.Match(s, @"^(?:(\d+(?:\.\d+)?)時間(半)?)?(?:(\d+)分)?$");
             if (m.Success && (m.Groups[1].Success || m.Groups[3].Success)) {
-                double hr = m.Groups[1].Success ? double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture) + (m.Groups[2].Success ? 0.5 : 0) : 0;
-                int mn = m.Groups[3].Success ? int.Parse(m.Groups[3].Value) : 0;
-                var d = TimeSpan.FromHours(hr) + TimeSpan.FromMinutes(mn);
-                // Spans under one minute or over 30 days are rejected, e.g. "1時間半" gives 90
-                // minutes and "0分" gives null.
-                return d.TotalMinutes >= 1 && d.TotalDays <= 30 ? now + d : (DateTime?)null;
+                try {
+                    double hr = m.Groups[1].Success ? double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture) + (m.Groups[2].Success ? 0.5 : 0) : 0;
+                    int mn = m.Groups[3].Success ? int.Parse(m.Groups[3].Value) : 0;
+                    var d = TimeSpan.FromHours(hr) + TimeSpan.FromMinutes(mn);
+                    // Spans under one minute or over 30 days are rejected, e.g. "1時間半" gives 90
+                    // minutes and "0分" gives null.
+                    return d.TotalMinutes >= 1 && d.TotalDays <= 30 ? now + d : (DateTime?)null;
+                } catch (OverflowException) { return null; }   /* 桁が多すぎる数も 30 日を超える */
             }
             return null;
         }

@@ -239,7 +239,7 @@ namespace DraroBex {
                             g.DrawImage(bmp, x, 10); x += f.Width + 20;
                         }
                     }
-                    pic.Save(args[2]);
+                    pic.Save(args.Length > 2 ? args[2] : Path.Combine(DataDir, "sample.png"));   /* 出力先がなければ DIR に置く */
                     Environment.Exit(0);
                 }
                 // This edits the first note and trashes the second, then reloads the file to check

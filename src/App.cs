@@ -172,7 +172,7 @@ namespace DraroBex {
             tray.MouseClick += (s, e) => { if (e.Button == MouseButtons.Left) ShowAll(); };
             // The menu is rebuilt on each right click so the hide/show label, the trash list and
             // the startup check mark are current.
-            tray.MouseDown += (s, e) => { if (e.Button == MouseButtons.Right) tray.ContextMenuStrip = Menu(); };
+            tray.MouseDown += (s, e) => { if (e.Button == MouseButtons.Right) { var old = tray.ContextMenuStrip; tray.ContextMenuStrip = Menu(); old.Dispose(); } };
             tray.ContextMenuStrip = Menu();
             // Mono ticks no timer until the main form has loaded, and this form is never shown.
             OnCreateControl();

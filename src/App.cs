@@ -229,7 +229,7 @@ namespace DraroBex {
                     foreach (var f in app.Forms) f.Left -= 9000;           /* 画面の外へ隠す */
                     // An alarm is set on the second note so the picture includes the bell.
                     app.Forms[1].NoteData.alarm = Logic.AlarmSave(DateTime.Now.AddMinutes(30));   /* 鈴の形も撮る */
-                    app.Forms[1].Paint2();
+                    app.Forms[1].Redraw();
                     Application.DoEvents();
                     var pic = new Bitmap(520, 220); using (var g = Graphics.FromImage(pic)) {
                         g.Clear(Color.FromArgb(40, 60, 90));               /* 写真写りがよいよう濃い地に置く */

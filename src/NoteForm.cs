@@ -26,15 +26,15 @@ namespace DraroBex {
                 if (ModifierKeys != Keys.Control) return;
                 n.FontSize = Math.Max(7, Math.Min(40, n.FontSize + Math.Sign(e.Delta))); box.Font = new Font(box.Font.FontFamily, n.FontSize); PerformLayout(); app.Changed();   /* Mono はレイアウトし直さないと 1 行の高さに縮む */
             };
-            Controls.Add(box); Paint2();
+            Controls.Add(box); Redraw();
         }
         /* 画面の位置と大きさを付箋へ */
         public void Sync() { NoteData.Left = Left; NoteData.Top = Top; NoteData.Width = Width; NoteData.Height = Height; }
-        public void Paint2() { BackColor = box.BackColor = ColorTranslator.FromHtml(NoteData.color); Invalidate(); }
+        public void Redraw() { BackColor = box.BackColor = ColorTranslator.FromHtml(NoteData.color); Invalidate(); }
         /* 時刻が来た：手前に出て音を鳴らし、アラームは消す */
         public void Ring() {
             Show(); WindowState = FormWindowState.Normal; BringToFront(); Activate(); SystemSounds.Exclamation.Play();
-            NoteData.alarm = ""; Paint2(); app.Changed();
+            NoteData.alarm = ""; Redraw(); app.Changed();
         }
         // Buttons on the top strip from the right: 0 trash, 1 colour, 2 keep on top, 3 alarm.
         Rectangle Btn(int i) { return new Rectangle(Width - 30 * (i + 1), 2, 28, 28); }
@@ -74,7 +74,7 @@ namespace DraroBex {
                 app.Changed();
             }
             else if (Btn(0).Contains(e.Location)) app.Trash(this);
-            else if (Btn(1).Contains(e.Location)) { n.color = Logic.NextColor(n.color); Paint2(); app.Changed(); }
+            else if (Btn(1).Contains(e.Location)) { n.color = Logic.NextColor(n.color); Redraw(); app.Changed(); }
             else if (Btn(2).Contains(e.Location)) { TopMost = n.topmost = !n.topmost; Invalidate(); app.Changed(); }
             else if (Btn(3).Contains(e.Location)) AskAlarm();
         }
@@ -93,7 +93,7 @@ namespace DraroBex {
                     NoteData.alarm = Logic.AlarmSave(at.Value);
                 }
             }
-            app.ArmAlarm(); app.Changed(); Paint2();
+            app.ArmAlarm(); app.Changed(); Redraw();
         }
     }
 }

@@ -15,7 +15,7 @@ namespace DraroBex {
     /// </summary>
     public static class Logic {
         public static readonly string[] COLORS = { "#fff59d", "#ffcc80", "#f8bbd0", "#c5e1a5", "#b3e5fc", "#e1bee7", "#eeeeee" };
-        private static readonly JavaScriptSerializer J = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
+        private static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
 
         // v / g を四捨五入して g 倍。g <= 0 ならそのまま
         public static int Snap(int v, int g) { return g <= 0 ? v : (int)Math.Round(v / (double)g, MidpointRounding.AwayFromZero) * g; }
@@ -27,7 +27,7 @@ namespace DraroBex {
         // 不正データはnull
         public static Data Load(string json) {
             try {
-                var d = J.Deserialize<Data>(json ?? "");
+                var d = Json.Deserialize<Data>(json ?? "");
                 if (d == null || d.notes == null) return null;
                 if (d.trash == null) d.trash = new List<Note>();
                 // Trashed notes are repaired too, so a restored note already has an id, non-null
@@ -45,7 +45,7 @@ namespace DraroBex {
                 return d;
             } catch (Exception) { return null; }
         }
-        public static string Save(Data d) { return J.Serialize(d); }
+        public static string Save(Data d) { return Json.Serialize(d); }
         // ヘッダーが付箋の見えているスクリーンを1つでも持っているなら動かさない。
         // 1つも無い（全画面外）なら同じ座標のまま最寄りスクリーン内に寄せる。
         public static Point Fit(Rectangle note, Rectangle[] screens) {

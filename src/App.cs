@@ -14,10 +14,8 @@ namespace DraroBex {
     /* ==== メイン ==== */
     class App : Form {
         /* ==== データ置き場 ==== */
-        static readonly string Dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "fusen");
-        static readonly string FileP = Path.Combine(Dir, "notes.json");
-        public static string DataDir = Dir;
-        public static string DataFile = FileP;
+        public static string DataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "fusen");
+        public static string DataFile = Path.Combine(DataDir, "notes.json");
         private readonly System.Threading.EventWaitHandle showEv;
         public  Data Model = new Data();
         public readonly List<NoteForm> Forms = new List<NoteForm>();

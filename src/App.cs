@@ -16,7 +16,7 @@ namespace DraroBex {
         /* ==== データ置き場 ==== */
         public static string DataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "fusen");
         public static string DataFile = Path.Combine(DataDir, "notes.json");
-        private readonly System.Threading.EventWaitHandle showEv;
+        private readonly EventWaitHandle showEv;
         public  Data Model = new Data();
         public readonly List<NoteForm> Forms = new List<NoteForm>();
         public  static bool TestMode;
@@ -106,7 +106,7 @@ namespace DraroBex {
             Model.notes.Add(n); var f = Open(n); f.Activate(); Changed();
         }
         /* 付箋の大きさのもとになる格子の大きさ */
-        public System.Drawing.Size Grid = WindowHelper.IconGrid();
+        public Size Grid = WindowHelper.IconGrid();
         public void Trash(NoteForm f) {
             Logic.Trash(Model, f.NoteData); Forms.Remove(f); f.Dispose(); Changed();
             if (Forms.Count == 0) tray.ShowBalloonTip(3000, "ネコ付箋", "付箋は0枚になりました。トレイのネコを押すと新しい付箋が出ます", ToolTipIcon.None);
@@ -190,9 +190,9 @@ namespace DraroBex {
                 if (!on) { File.Delete(StartupLnk()); return; }
                 var t = Type.GetTypeFromProgID("WScript.Shell");
                 object sh = Activator.CreateInstance(t);
-                object lnk = t.InvokeMember("CreateShortcut", System.Reflection.BindingFlags.InvokeMethod, null, sh, new object[] { StartupLnk() });
-                lnk.GetType().InvokeMember("TargetPath", System.Reflection.BindingFlags.SetProperty, null, lnk, new object[] { Application.ExecutablePath });
-                lnk.GetType().InvokeMember("Save", System.Reflection.BindingFlags.InvokeMethod, null, lnk, null);
+                object lnk = t.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, sh, new object[] { StartupLnk() });
+                lnk.GetType().InvokeMember("TargetPath", BindingFlags.SetProperty, null, lnk, new object[] { Application.ExecutablePath });
+                lnk.GetType().InvokeMember("Save", BindingFlags.InvokeMethod, null, lnk, null);
             } catch { }
         }
         /* ==== 入口 ==== */
@@ -249,7 +249,7 @@ namespace DraroBex {
                 Report(back != null && back.notes.Count == 1 && back.notes[0].text.EndsWith("パン") && back.trash.Count == 1, "書いた内容とごみ箱を保存した");
                 Report(File.Exists(Path.Combine(DataDir, Logic.BackupName(DateTime.Now))), "今日の控えを作った");
                 WindowHelper.Trim();
-                System.Threading.Thread.Sleep(300);
+                Thread.Sleep(300);
                 var p = Process.GetCurrentProcess(); p.Refresh();
                 Console.WriteLine("mem_mb=" + (p.WorkingSet64 / 1048576.0).ToString("0.0"));
                 Console.WriteLine(failures == 0 ? "OK selftest" : "NG selftest " + failures);
